@@ -8,6 +8,23 @@ namespace ePM_Widget
 	public partial class SelfPowerStatus
 	{
 		/// <summary>
+		/// AC power status values
+		/// </summary>
+		public enum _ACLineStatus : byte  {
+			/// <summary>
+			/// Offline - on battery
+			/// </summary>
+			Offline = 0,
+			/// <summary>
+			/// Online - on AC power
+			/// </summary>
+			Online = 1,
+			/// <summary>
+			/// Unknown status
+			/// </summary>
+			Unknown = 255,
+		}
+		/// <summary>
 		/// Battery Flag values
 		/// </summary>
 		/// <remarks>
