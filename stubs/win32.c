@@ -83,8 +83,9 @@ static Window find(Display *d, Window w, const char *title)
 	return hit;
 }
 
-/* The first window whose WM_NAME is the title; the class name is not looked at. */
-int FindWindow(const char *className, const char *title)
+/* The first window whose WM_NAME is the title; the class name is not looked at. The result is
+   pointer-sized, as callers read it as an HWND or an int. */
+intptr_t FindWindow(const char *className, const char *title)
 {
 	Display *d = display();
 	XErrorHandler old;
@@ -95,7 +96,7 @@ int FindWindow(const char *className, const char *title)
 	w = find(d, DefaultRootWindow(d), title);
 	XSync(d, False);
 	XSetErrorHandler(old);
-	return (int)w;
+	return (intptr_t)(unsigned)w;
 }
 
 static int post(Display *d, long hwnd, long msg, long wParam, long lParam, long reply)

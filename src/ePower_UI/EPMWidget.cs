@@ -67,6 +67,7 @@ namespace ePower_UI
 			this.Launch.FlatStyle = System.Windows.Forms.FlatStyle.Flat;
 			this.Launch.Visible = false;
 			this.menuProfiles.BackColor = System.Drawing.Color.FromArgb(48, 48, 48);
+			this.menuProfiles.Renderer = new MenuRenderer();
 
 			this.BackColor = System.Drawing.Color.FromArgb(32, 32, 32);
 			this.ForeColor = System.Drawing.Color.White;
@@ -142,6 +143,21 @@ namespace ePower_UI
 		private void imageButtonProfile_Click(object sender, System.EventArgs e)
 		{
 			menuProfiles.Show(imageButtonProfile, 0, imageButtonProfile.Height);
+		}
+
+		/// <summary>
+		/// Paints the profile menu in its own BackColor, so that the entries' colors show.
+		/// </summary>
+		private class MenuRenderer : System.Windows.Forms.ToolStripProfessionalRenderer
+		{
+			protected override void OnRenderToolStripBackground(ToolStripRenderEventArgs e)
+			{
+				e.Graphics.Clear(e.ToolStrip.BackColor);
+			}
+
+			protected override void OnRenderImageMargin(ToolStripRenderEventArgs e)
+			{
+			}
 		}
 
 		/// <summary>
