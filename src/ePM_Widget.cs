@@ -335,8 +335,8 @@ namespace ePM_Widget
 
         /// <summary>
         /// Returns false, blanks the labels and sets the NotRunning state when the service window
-        /// cannot be found, even after trying to start it. On success it registers this window and
-        /// loads the schemes.
+        /// cannot be found, even after trying to start it. On success it registers this window, sets
+        /// the running state and loads the schemes.
         /// </summary>
         private bool ePower_InitCommunication()
         {
@@ -382,6 +382,7 @@ namespace ePM_Widget
             // Registers this window with the service. Dispose posts 0x701 with the same handle
             // value.
             WIN32.SendMessage(ePowerDMC_HWND, 0x700, wHwnd.ToInt32(), 0);
+            base.ePowerStatus = ePower_UI.EPMWidget.WidgetState.Running;
 
             // Refresh Schema Information
             RefreshSchemeInfo();
