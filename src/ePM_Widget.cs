@@ -307,6 +307,7 @@ namespace ePM_Widget
                 currentLocation = PointToScreen(new Point(e.X, e.Y));
                 if((currentLocation.X == previousLocation.X) && (currentLocation.Y == previousLocation.Y))
                 {
+                    dragMutex.ReleaseMutex();
                     return;
                 }
                 // The form moves by the cursor's screen delta since the last move event.
@@ -442,10 +443,13 @@ namespace ePM_Widget
 		
     public Guid GetActiveSchemeGuid()
     {
-      IntPtr pSchemeGuid = Marshal.AllocHGlobal(Marshal.SizeOf(typeof (Guid)));
-      // The Guid is read from the pointer that the call writes into pSchemeGuid.
+      IntPtr pSchemeGuid = IntPtr.Zero;
+      // The Guid is read from the pointer that the call writes into pSchemeGuid; the call
+      // allocates that memory, and it is freed once read. A failed call leaves it zero.
       PowerGetActiveScheme(System.IntPtr.Zero, ref pSchemeGuid);
-      return (Guid) Marshal.PtrToStructure(pSchemeGuid, typeof(Guid));
+      Guid activeGuid = pSchemeGuid == IntPtr.Zero ? Guid.Empty : (Guid) Marshal.PtrToStructure(pSchemeGuid, typeof(Guid));
+      Marshal.FreeHGlobal(pSchemeGuid);
+      return activeGuid;
     }
 
   //Get Schema Info call Power API
