@@ -39,7 +39,7 @@ namespace ePM_Widget
             {
               if(isX64Initial == false) 
                 {
-                  isX64 = (IntPtr.Size == 8) ? true : false;   
+                  isX64 = IntPtr.Size == 8;   
                  isX64Initial = true;
                 }
              return isX64;
@@ -213,8 +213,7 @@ namespace ePM_Widget
             // base.Dispose, while the window still exists.
             if (ePowerDMC_HWND != 0)
             {
-              IntPtr ePwrHwnd =  this.Handle; 
-              WIN32.PostMessage(ePowerDMC_HWND, 0x701, ePwrHwnd.ToInt32(), 0);
+              WIN32.PostMessage(ePowerDMC_HWND, 0x701, this.Handle.ToInt32(), 0);
             }
             if( disposing )
             {
@@ -254,11 +253,9 @@ namespace ePM_Widget
         [STAThread]
         private static void Main()
         {
-          ePM_Widget ePM_Widget_Form;
             Application.EnableVisualStyles();
             Application.DoEvents();
-            ePM_Widget_Form = new ePM_Widget();
-            Application.Run(ePM_Widget_Form);
+            Application.Run(new ePM_Widget());
         }
         
         /// <summary>
@@ -341,9 +338,6 @@ namespace ePM_Widget
         /// </summary>
         private bool ePower_InitCommunication()
         {
-            //Set Widget_Wnd
-            System.IntPtr  wHwnd;
-
             ePowerDMC_HWND = WIN32.FindWindow(null, "ePower_DMC");
 
             if (ePowerDMC_HWND == 0)
@@ -379,10 +373,9 @@ namespace ePM_Widget
                  return false;
               }
 
-            wHwnd = this.Handle;
             // Registers this window with the service. Dispose posts 0x701 with the same handle
             // value.
-            WIN32.SendMessage(ePowerDMC_HWND, 0x700, wHwnd.ToInt32(), 0);
+            WIN32.SendMessage(ePowerDMC_HWND, 0x700, this.Handle.ToInt32(), 0);
             base.ePowerStatus = ePower_UI.EPMWidget.WidgetState.Running;
 
             // Refresh Schema Information
@@ -409,8 +402,7 @@ namespace ePM_Widget
         private string GetBaseFolder()
         {
         	// Mode 1 selects LocalMachine; any other mode except 0 does the same.
-        	string retBaseFolder=GetRegString(1,@"SOFTWARE\Alririo\Empowering Technology 2.5\Framework","BaseFolder");
-        	return retBaseFolder;
+        	return GetRegString(1,@"SOFTWARE\Alririo\Empowering Technology 2.5\Framework","BaseFolder");
         }
         private string GetRegString(int mode,string KeyName,string ItemName)
         {
