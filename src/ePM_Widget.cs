@@ -602,7 +602,7 @@ namespace ePM_Widget
     {
       switch (PwrStatus)
       {
-        case 0:
+        case (int)WIN32.SYSTEM_POWER_STATUS_BATTERY_STATE.NotCharing:
           // Ten 10-point buckets, so for example 45 maps to Bat5. A negative value or one above
           // 100 matches no bucket and keeps the current icon.
           if ((BattPercent <= 100) && (BattPercent > 89))
@@ -627,9 +627,9 @@ namespace ePM_Widget
             base.PictureIcon = global::ePM_Widget.Resources.WidgetResources.Bat1;
           break;
         // Charging shows no static image here. The timer supplies the frames.
-        case 1: timerIcon.Start(); break;
-        case 2: base.PictureIcon = global::ePM_Widget.Resources.WidgetResources.AcOnly; break;
-        case 3: base.PictureIcon = global::ePM_Widget.Resources.WidgetResources.ACBatFull; break;
+        case (int)WIN32.SYSTEM_POWER_STATUS_BATTERY_STATE.Charging: timerIcon.Start(); break;
+        case (int)WIN32.SYSTEM_POWER_STATUS_BATTERY_STATE.ACOnly: base.PictureIcon = global::ePM_Widget.Resources.WidgetResources.AcOnly; break;
+        case (int)WIN32.SYSTEM_POWER_STATUS_BATTERY_STATE.Full: base.PictureIcon = global::ePM_Widget.Resources.WidgetResources.ACBatFull; break;
         case 4: base.PictureIcon = global::ePM_Widget.Resources.WidgetResources.BatIconDefault; break;
         default: base.PictureIcon = global::ePM_Widget.Resources.WidgetResources.BatIconDefault; break;
       }
