@@ -61,7 +61,7 @@ namespace ePM_Widget
 		/// The field order and sizes must match the layout GetSystemPowerStatus fills. BatteryFlag
 		/// is a byte enum to fit its 1-byte slot.
 		/// </summary>
-		internal struct SystemPowerStatusSelf 
+		internal struct SystemPowerStatus 
 		{
 			public _ACLineStatus ACLineStatus; 
 			public _BatteryFlag BatteryFlag; 
@@ -77,7 +77,7 @@ namespace ePM_Widget
 		/// Status is read once into _sps. The properties return that snapshot and never query
 		/// again, so a new instance is needed for current values.
 		/// </summary>
-		[DllImport("kernel32")] static extern bool GetSystemPowerStatus(out SystemPowerStatusSelf sps); private SystemPowerStatusSelf _sps;
+		[DllImport("kernel32")] static extern bool GetSystemPowerStatus(out SystemPowerStatus sps); private SystemPowerStatus _sps;
 
 		/// <summary>
 		/// Class constructor
