@@ -836,7 +836,7 @@ namespace ePM_Widget
     }
     #endregion
 
-    #region Dummy Code (convert value and  Sent massage to EPM)
+    #region Set Battery Label (convert value and send message to EPM)
     /// <summary>
     /// Set Battery Label
     /// </summary>
@@ -864,9 +864,9 @@ namespace ePM_Widget
     }
     #endregion
 
-    #region Dummy Code (Only Refresh Widget UI Label Text)
+    #region Refresh Battery Icon Label (only refresh widget UI label text)
     /// <summary>
-    /// ?Only?Refresh Widget Lable Text 
+    /// Only refreshes the widget label text.
     /// </summary>
     /// <param name="lParam"></param>
     private void RefreshBatIconLabel(uint lParam)
@@ -891,9 +891,9 @@ namespace ePM_Widget
    }
     #endregion
 
-    #region Dummy Code (Only Refresh Widget UI Label Text)
+    #region Refresh Total Percentage (only refresh widget UI label text)
     /// <summary>
-    /// ?Only?Refresh Widget UI Lable Text
+    /// Only refreshes the widget UI label text.
     /// </summary>
     /// <param name="lParam"></param>
     private void RefreshTotalPercentage(uint lParam)
